@@ -9,6 +9,7 @@ namespace GarteBex
         private System.ComponentModel.IContainer components = null;
 
         private Button button1;
+        private Button btnCopy;
         private TextBox txtDetails;
         private Label lblTitle;
 
@@ -26,6 +27,7 @@ namespace GarteBex
         private void InitializeComponent()
         {
             this.button1 = new System.Windows.Forms.Button();
+            this.btnCopy = new System.Windows.Forms.Button();
             this.txtDetails = new System.Windows.Forms.TextBox();
             this.lblTitle = new System.Windows.Forms.Label();
             this.SuspendLayout();
@@ -37,6 +39,14 @@ namespace GarteBex
             this.button1.Text = "Check License";
             this.button1.UseVisualStyleBackColor = true;
             this.button1.Click += new System.EventHandler(this.button1_Click);
+
+            this.btnCopy.Location = new System.Drawing.Point(162, 12);
+            this.btnCopy.Name = "btnCopy";
+            this.btnCopy.Size = new System.Drawing.Size(144, 32);
+            this.btnCopy.TabIndex = 1;
+            this.btnCopy.Text = "Copy Details";
+            this.btnCopy.UseVisualStyleBackColor = true;
+            this.btnCopy.Click += new System.EventHandler(this.btnCopy_Click);
 
             this.txtDetails.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
@@ -61,6 +71,7 @@ namespace GarteBex
             this.ClientSize = new System.Drawing.Size(468, 361);
             this.Controls.Add(this.lblTitle);
             this.Controls.Add(this.txtDetails);
+            this.Controls.Add(this.btnCopy);
             this.Controls.Add(this.button1);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
