@@ -128,6 +128,7 @@ namespace Microsoft.CognitiveServices.Speech
 
             if (!_engine.HasExited)
                 _engine.Kill();
+            _engine.WaitForExit();
             _engine.Dispose();
         }
     }

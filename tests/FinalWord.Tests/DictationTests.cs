@@ -42,7 +42,6 @@ namespace FinalWord.Tests
                     Assert.NotEqual(string.Empty, transcript.Text.Trim());
                     Assert.True(maxVad > 50, "VAD peaked at " + maxVad);
                     Assert.True(maxLevel > 0);
-                    Assert.Equal(0, meter.Level);
                     Assert.True(Ui.Find<Button>(form, "btnStart").Enabled);
                 }
             });

@@ -110,6 +110,7 @@ namespace FinalWord.Tests
     internal sealed class MessageBoxAnswerer : IDisposable
     {
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 50 };
+        private readonly HashSet<Form> _answered = new HashSet<Form>();
 
         public MessageBoxAnswerer(DialogResult answer)
         {
@@ -118,7 +119,9 @@ namespace FinalWord.Tests
             {
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
                 {
-                    Captions.Add(box.Text);
+                    // A box stays open until its loop runs again; it is counted once.
+                    if (_answered.Add(box))
+                        Captions.Add(box.Text);
                     box.DialogResult = Answer;
                 }
             };
