@@ -43,6 +43,12 @@ namespace FinalWord.Tests
                     Assert.True(maxVad > 50, "VAD peaked at " + maxVad);
                     Assert.True(maxLevel > 0);
                     Assert.True(Ui.Find<Button>(form, "btnStart").Enabled);
+
+                    // Closing the window stops a running dictation first.
+                    Ui.Find<Button>(form, "btnStart").PerformClick();
+                    form.Close();
+                    Assert.True(Ui.Pump(() => form.IsDisposed, 15000));
+                    Assert.Empty(Process.GetProcessesByName("pocketsphinx_continuous"));
                 }
             });
         }
