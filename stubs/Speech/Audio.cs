@@ -41,8 +41,6 @@ namespace Microsoft.CognitiveServices.Speech.Audio
     public sealed class PushAudioInputStream : AudioInputStream
     {
         private readonly object _sync = new object();
-        // Audio written before recognition starts waits here.
-        private MemoryStream _pending = new MemoryStream();
         private Stream _sink;
         private bool _closed;
 
@@ -54,12 +52,12 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         {
             lock (_sync)
             {
-                if (_closed)
+                // Audio before recognition starts, or after the stream is closed, has no reader.
+                if (_closed || _sink == null)
                     return;
 
-                Stream target = _sink ?? _pending;
-                target.Write(dataBuffer, 0, size);
-                target.Flush();
+                _sink.Write(dataBuffer, 0, size);
+                _sink.Flush();
             }
         }
 
@@ -80,11 +78,7 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         {
             lock (_sync)
             {
-                _pending.WriteTo(sink);
-                _pending = null;
                 _sink = sink;
-                if (_closed)
-                    sink.Close();
             }
         }
     }
