@@ -18,7 +18,7 @@ namespace FinalWord
         private int _segmentCount = 33;
         private int _lineWidth = 4;
         private int _lineHeight = 6;
-        private int _valueAreaHeight = 10;
+        private int _valueAreaHeight = 32;
         private int _curvePadding = 9;
         private float _curveExponent = 4.9f;
         private float _curveHeightScale = 1f;
@@ -29,6 +29,7 @@ namespace FinalWord
         private int _ledSegmentThickness = 4;
         private float _ledSlant = 0.18f;
         private Font _valueFont;
+        private Font _ownValueFont;
         private IContainer components;
 
         /// <summary>
@@ -47,7 +48,7 @@ namespace FinalWord
             this.ForeColor = Color.White;
             this.MinimumSize = new Size(160, 70);
             this.Size = new Size(220, 96);
-            this._valueFont = new Font("Consolas", 24f, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Point);
+            this._valueFont = this._ownValueFont = new Font("Consolas", 24f, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Point);
         }
 
         /// <summary>
@@ -126,7 +127,7 @@ namespace FinalWord
         }
 
         [Category("Appearance")]
-        [DefaultValue(25f)]
+        [DefaultValue(17f)]
         [Description("Y value (0-100) where the curve reaches about 50% of X.")]
         public float CurveHalfRiseY
         {
@@ -138,7 +139,7 @@ namespace FinalWord
         /// Gets or sets the configurable meter color.
         /// </summary>
         [Category("Meter")]
-        [DefaultValue(typeof(Color), "Azure")]
+        [DefaultValue(typeof(Color), "0, 160, 255")]
         public Color MeterColor
         {
             get => this._meterColor;
@@ -159,7 +160,7 @@ namespace FinalWord
         /// Gets or sets the number of line segments in the curved meter.
         /// </summary>
         [Category("Meter")]
-        [DefaultValue(28)]
+        [DefaultValue(33)]
         public int SegmentCount
         {
             get => this._segmentCount;
@@ -214,7 +215,7 @@ namespace FinalWord
         /// Gets or sets the legacy curve exponent.
         /// </summary>
         [Category("Appearance")]
-        [DefaultValue(2.0f)]
+        [DefaultValue(4.9f)]
         public float CurveExponent
         {
             get => this._curveExponent;
@@ -508,6 +509,11 @@ namespace FinalWord
             if (disposing && this.components != null)
             {
                 this.components.Dispose();
+            }
+
+            if (disposing)
+            {
+                this._ownValueFont.Dispose();
             }
 
             base.Dispose(disposing);

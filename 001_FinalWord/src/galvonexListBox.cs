@@ -208,6 +208,11 @@ namespace FinalWord
             int direction = e.Delta > 0 ? -wheelStep : wheelStep;
             int newTopIndex = Clamp(_listBox.TopIndex + direction, _scrollBar.Minimum, _scrollBar.Maximum);
             SetTopIndex(newTopIndex);
+            // Marked handled, the native list does not scroll the same notch again.
+            if (e is HandledMouseEventArgs handled)
+            {
+                handled.Handled = true;
+            }
         }
 
         private void ScrollSyncTimer_Tick(object sender, EventArgs e)

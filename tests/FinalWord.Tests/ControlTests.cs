@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -28,6 +29,13 @@ namespace FinalWord.Tests
                 Assert.Equal(100f, speedo.Value);
                 speedo.Value = -5;
                 Assert.Equal(0f, speedo.Value);
+
+                // The designer leaves out, and resets to, the declared defaults.
+                foreach (var name in new[] { "SegmentCount", "CurveHalfRiseY", "MeterColor" })
+                {
+                    var property = TypeDescriptor.GetProperties(speedo)[name];
+                    Assert.False(property.ShouldSerializeValue(speedo), name);
+                }
             }
         }
 
@@ -63,6 +71,12 @@ namespace FinalWord.Tests
                     }
 
                     Assert.True(Ui.Pump(() => PaintedBar(list).Visible && PaintedBar(text).Visible, 2000));
+
+                    // The wheel scrolls through the painted bar alone, so the native list must not.
+                    var wheel = new HandledMouseEventArgs(MouseButtons.None, 0, 10, 10, -120);
+                    typeof(Control).GetMethod("OnMouseWheel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(list.Controls.OfType<ListBox>().Single(), new object[] { wheel });
+                    Assert.True(wheel.Handled);
 
                     list.SelectedIndex = 3;
                     Assert.Same(list, sender);
