@@ -105,8 +105,9 @@ namespace Microsoft.CognitiveServices.Speech
                 string line;
                 while ((line = output.ReadLine()) != null)
                 {
-                    if (line.Trim().Length > 0)
-                        Recognized?.Invoke(this, new SpeechRecognitionEventArgs(new SpeechRecognitionResult(line.Trim())));
+                    string text = line.Trim();
+                    if (text.Length > 0)
+                        Recognized?.Invoke(this, new SpeechRecognitionEventArgs(new SpeechRecognitionResult(text)));
                 }
             });
             return Task.CompletedTask;
