@@ -270,7 +270,7 @@ namespace FinalWord
             var spacing = 2f;
             // Example: width 240 gives 236 after the inset, so with 24 segments (236 - 46) / 24 ≈
             // 7.92 px each. With the 1 px floor, too many segments overrun the rectangle.
-            var segmentExtent = ((float)extent - (spacing * (this.segmentCount - 1))) / this.segmentCount;
+            var segmentExtent = (extent - (spacing * (this.segmentCount - 1))) / this.segmentCount;
             if (segmentExtent < 1f)
             {
                 segmentExtent = 1f;

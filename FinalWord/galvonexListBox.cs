@@ -524,8 +524,7 @@ namespace FinalWord
                 float ratio = (float)(newThumbTop - track.Top) / travel;
                 // Example: track 200, thumb 60 gives travel 140. A thumb top of 70 gives ratio
                 // 0.5, and with range 0..14 the value is 7.
-                int newValue = _minimum + (int)Math.Round(ratio * (_maximum - _minimum));
-                Value = newValue;
+                Value = _minimum + (int)Math.Round(ratio * (_maximum - _minimum));
             }
 
             protected override void OnMouseUp(MouseEventArgs e)

@@ -533,8 +533,7 @@ namespace FinalWord
                 float ratio = (float)(newThumbTop - track.Top) / travel;
                 // Example: travel 140 and thumb top 70 give ratio 0.5, so range 0..24 gives the
                 // value 12.
-                int newValue = _minimum + (int)Math.Round(ratio * (_maximum - _minimum));
-                Value = newValue;
+                Value = _minimum + (int)Math.Round(ratio * (_maximum - _minimum));
             }
 
             protected override void OnMouseUp(MouseEventArgs e)
